@@ -1,0 +1,14 @@
+using ModuleShared;
+
+namespace ARKModule
+{
+    public class WebMethods : WebMethodsBase
+    {
+        private readonly ARKApplication app;
+
+        public WebMethods(ARKApplication app)
+        {
+            this.app = app;
+        }
+    }
+}
