@@ -82,8 +82,11 @@ namespace ARKModule.Tests
 
         public void Dispose()
         {
-            App.StopServer().Wait();
-            WaitFor(() => App.State is ApplicationState.Stopped or ApplicationState.Failed, 10);
+            if (App.State is not (ApplicationState.Stopped or ApplicationState.Failed))
+            {
+                App.StopServer().Wait();
+                WaitFor(() => App.State == ApplicationState.Stopped, 10);
+            }
             if (App.ApplicationProcess is { } process && !process.HasExited)
             {
                 process.Kill();
