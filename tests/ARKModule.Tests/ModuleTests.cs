@@ -39,7 +39,7 @@ namespace ARKModule.Tests
         [Fact]
         public void AnAppMissingFromTheDepotFailsUpdateAndStart()
         {
-            using var host = new TestHost(depot: Directory.CreateTempSubdirectory("emptydepot").FullName);
+            using var host = new TestHost(depot: Path.Combine(Path.GetTempPath(), "no-such-depot"));
 
             host.App.Update();
             Assert.Equal(ApplicationState.Failed, host.App.State);
