@@ -17,7 +17,7 @@ foreach (string[] option in parts.Skip(1).Select(p => p.Split('=', 2)).Where(p =
 Console.WriteLine($"ShooterGameServer: map {parts[0]}, arguments: {string.Join(" ", args)}");
 
 object gameLogLock = new();
-int gameLogSent = File.Exists("gamelog.txt") ? File.ReadAllLines("gamelog.txt").Length : 0;
+int gameLogSent = Lines("gamelog.txt").Length;
 var listener = new TcpListener(IPAddress.Parse(options.GetValueOrDefault("MultiHome", "0.0.0.0")), int.Parse(options["RCONPort"]));
 listener.Start();
 while (true)
@@ -60,6 +60,8 @@ void Serve(TcpClient connection)
     }
 }
 
+static string[] Lines(string file) => File.Exists(file) ? File.ReadAllLines(file) : [];
+
 static void Write(BinaryWriter writer, int id, int type, string body)
 {
     byte[] bytes = Encoding.UTF8.GetBytes(body);
@@ -76,12 +78,12 @@ string Answer(string command)
     switch (command)
     {
         case "listplayers":
-            string[] players = File.Exists("players.txt") ? File.ReadAllLines("players.txt").Where(l => l.Trim() != "").ToArray() : [];
+            string[] players = Lines("players.txt").Where(l => l.Trim() != "").ToArray();
             return players.Length == 0 ? "No Players Connected" : string.Join("\n", players.Select((p, i) => $"{i}. {p.Trim()}"));
         case "getgamelog":
             lock (gameLogLock)
             {
-                string[] lines = File.Exists("gamelog.txt") ? File.ReadAllLines("gamelog.txt") : [];
+                string[] lines = Lines("gamelog.txt");
                 string[] added = lines.Skip(gameLogSent).ToArray();
                 gameLogSent = lines.Length;
                 return added.Length == 0 ? NoResponse : string.Join("\n", added.Select(l => $"{DateTime.Now:yyyy.MM.dd_HH.mm.ss}: {l}"));
