@@ -100,10 +100,11 @@ namespace RCONPlugin
             }
         }
 
-        /// <summary>Closes the connection and stops the retries; a later SendMessage connects again.</summary>
+        /// <summary>Closes the connection and stops the retries; sends fail until the next Connect.</summary>
         public void Disconnect()
         {
             retries?.Cancel();
+            endpoint = null;
             Interlocked.Exchange(ref client, null)?.Dispose();
         }
 

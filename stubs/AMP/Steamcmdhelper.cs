@@ -24,35 +24,38 @@ namespace steamcmdplugin
 
         public AppInfo GetAppInfo(int id) => new(id);
 
-        /// <summary>Installs CurrentApp, reporting each file copied and then the outcome, all before it returns.</summary>
+        /// <summary>Starts installing CurrentApp and returns at once; it reports each file copied and then the outcome.</summary>
         public RunningTask UpdateAndInstallApplication(string name, string options)
         {
             var task = new RunningTask($"Installing {name}", options);
             string source = Path.Combine(depot, CurrentApp.ID.ToString());
-            try
+            string target = Path.Combine(WorkingDirectory, CurrentApp.ID.ToString());
+            Task.Run(() =>
             {
-                if (!Directory.Exists(source))
+                try
                 {
-                    throw new DirectoryNotFoundException($"App {CurrentApp.ID} is not in the depot {depot}");
+                    if (!Directory.Exists(source))
+                    {
+                        throw new DirectoryNotFoundException($"App {Path.GetFileName(source)} is not in the depot {depot}");
+                    }
+                    foreach (string file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+                    {
+                        string relative = Path.GetRelativePath(source, file);
+                        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(target, relative))!);
+                        File.Copy(file, Path.Combine(target, relative), true);
+                        SteamCMDConsoleOutput?.Invoke(this, new($"Copied {relative}"));
+                    }
                 }
-                foreach (string file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
-                    string relative = Path.GetRelativePath(source, file);
-                    string target = Path.Combine(WorkingDirectory, CurrentApp.ID.ToString(), relative);
-                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                    File.Copy(file, target, true);
-                    SteamCMDConsoleOutput?.Invoke(this, new($"Copied {relative}"));
+                    SteamCMDConsoleOutput?.Invoke(this, new($"Error: {ex.Message}"));
+                    task.End(TaskState.Failed);
+                    UpdateProgressChange?.Invoke(this, new() { Error = true });
+                    return;
                 }
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            {
-                SteamCMDConsoleOutput?.Invoke(this, new($"Error: {ex.Message}"));
-                task.End(TaskState.Failed);
-                UpdateProgressChange?.Invoke(this, new() { Error = true });
-                return task;
-            }
-            task.End(TaskState.Done);
-            UpdateProgressChange?.Invoke(this, new() { Finished = true });
+                task.End(TaskState.Done);
+                UpdateProgressChange?.Invoke(this, new() { Finished = true });
+            });
             return task;
         }
     }

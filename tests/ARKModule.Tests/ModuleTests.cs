@@ -31,8 +31,8 @@ namespace ARKModule.Tests
 
             host.App.Update();
 
+            Assert.True(TestHost.WaitFor(() => host.App.State == ApplicationState.Stopped));
             Assert.True(host.App.IsGameServerInstalled());
-            Assert.Equal(ApplicationState.Stopped, host.App.State);
             Assert.Contains(host.App.ConsoleEntries, e => e.Source == "SteamCMD" && e.Contents.Contains("ShooterGameServer"));
         }
 
@@ -42,7 +42,7 @@ namespace ARKModule.Tests
             using var host = new TestHost(depot: Path.Combine(Path.GetTempPath(), "no-such-depot"));
 
             host.App.Update();
-            Assert.Equal(ApplicationState.Failed, host.App.State);
+            Assert.True(TestHost.WaitFor(() => host.App.State == ApplicationState.Failed));
 
             ActionResult result = host.App.Start();
             Assert.False(result.Status);

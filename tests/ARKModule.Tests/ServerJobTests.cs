@@ -35,6 +35,7 @@ namespace ARKModule.Tests
             host.App.UserJoins += (s, e) => joined.Add(e.User.Name);
             host.App.UserLeaves += (s, e) => left.Add(e.User.Name);
             host.App.Update();
+            Assert.True(TestHost.WaitFor(() => host.App.State == ApplicationState.Stopped));
             File.WriteAllLines(Path.Combine(host.ServerFolder, "players.txt"), ["Bob, 76561198000000001", "Alice, 76561198000000002"]);
 
             host.StartAndWait();
@@ -75,9 +76,26 @@ namespace ARKModule.Tests
             Assert.True(TestHost.WaitFor(() => host.App.State == ApplicationState.Stopped));
             Assert.Equal(["saveworld", "doexit"], host.Entries("RCON").Select(e => e.Contents).Where(c => !c.StartsWith("enablecheats")));
             Assert.Contains(host.Entries("Console"), e => e.Contents == "World Saved");
+            host.App.Stop();
             Thread.Sleep(2000);
             Assert.Equal(ApplicationState.Stopped, host.App.State);
             Assert.Single(host.Tasks.Tasks);
+        }
+
+        [Fact]
+        public void AStopWhileWaitingForRconEndsTheWait()
+        {
+            using var host = new TestHost();
+            string server = Path.Combine(Directory.CreateDirectory(host.ServerFolder).FullName, "ShooterGameServer");
+            File.WriteAllText(server, "#!/bin/sh\nexec sleep 60\n");
+            File.SetUnixFileMode(server, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Assert.True(host.App.Start().Status);
+            Thread.Sleep(3000);
+
+            host.App.Stop();
+
+            Assert.True(TestHost.WaitFor(() => host.LogText.Contains("Cancelled RCON setup")));
+            Assert.Equal(ApplicationState.Stopped, host.App.State);
         }
 
         [Fact]

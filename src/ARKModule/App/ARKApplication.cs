@@ -19,6 +19,7 @@ namespace ARKModule
         private RunningTask CurrentTask;
         private CancellationToken updateCancelToken;
         private CancellationTokenSource tokenSource;
+        private CancellationTokenSource? startupCancel;
 
         const string NoResponseText = "Server received, But no response!!";
         readonly Dictionary<SupportedOS, string> SRCDSAppPath = new()
@@ -103,6 +104,10 @@ namespace ARKModule
                 try
                 {
                     Update();
+                    while (State == ApplicationState.Updating)
+                    {
+                        Thread.Sleep(1000);
+                    }
                 }
                 catch
                 {
@@ -149,7 +154,7 @@ namespace ARKModule
                     ? IPAddress.Loopback
                     : IPAddress.Parse(module.ARKConfig.Network.IPBinding);
 
-                var currentStartupCancel = new CancellationTokenSource();
+                var currentStartupCancel = startupCancel = new CancellationTokenSource();
 
                 await rcon.Connect(connectionIP, module.ARKConfig.Network.RCONPort, RandomRCONPassword, currentStartupCancel.Token);
                 await Task.Delay(500);
@@ -287,6 +292,7 @@ namespace ARKModule
                 return;
             }
             rcon?.Disconnect();
+            startupCancel?.Cancel();
 
             ApplicationProcess.Exited -= ApplicationProcess_Exited;
             bool wasRunning = State != ApplicationState.Stopping && State != ApplicationState.Restarting;
@@ -331,17 +337,17 @@ namespace ARKModule
         {
             if (State == ApplicationState.Started)
             {
-                rcon?.Disconnect();
-
                 WriteLine("saveworld");
                 await Task.Delay(500);
                 WriteLine("doexit");
 
                 State = andRestart ? ApplicationState.Restarting : ApplicationState.Stopping;
+                await Task.Delay(500);
+                rcon?.Disconnect();
             }
             else
             {
-                if(ApplicationProcess == null)
+                if(ApplicationProcess == null || ApplicationProcess.HasExited)
                 {
                     State = ApplicationState.Stopped;
                     return;
