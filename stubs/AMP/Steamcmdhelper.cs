@@ -28,21 +28,23 @@ namespace steamcmdplugin
         public RunningTask UpdateAndInstallApplication(string name, string options)
         {
             var task = new RunningTask($"Installing {name}", options);
-            string source = Path.Combine(depot, CurrentApp.ID.ToString());
-            string target = Path.Combine(WorkingDirectory, CurrentApp.ID.ToString());
+            string id = CurrentApp.ID.ToString();
+            string source = Path.Combine(depot, id);
+            string folder = Path.Combine(WorkingDirectory, id);
             Task.Run(() =>
             {
                 try
                 {
                     if (!Directory.Exists(source))
                     {
-                        throw new DirectoryNotFoundException($"App {Path.GetFileName(source)} is not in the depot {depot}");
+                        throw new DirectoryNotFoundException($"App {id} is not in the depot {depot}");
                     }
                     foreach (string file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
                     {
                         string relative = Path.GetRelativePath(source, file);
-                        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(target, relative))!);
-                        File.Copy(file, Path.Combine(target, relative), true);
+                        string target = Path.Combine(folder, relative);
+                        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                        File.Copy(file, target, true);
                         SteamCMDConsoleOutput?.Invoke(this, new($"Copied {relative}"));
                     }
                 }
