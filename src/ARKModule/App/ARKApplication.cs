@@ -426,14 +426,14 @@ namespace ARKModule
                 return;
             }
 
-            string[] responsLines = [.. response.Body.Split('\n').Select(n => n.TrimEnd())];
+            string[] responseLines = [.. response.Body.Split('\n').Select(n => n.TrimEnd())];
 
-            if (responsLines.Length == 0)
+            if (responseLines.Length == 0)
             {
                 return;
             }
 
-            if (responsLines[0] == NoResponseText)
+            if (responseLines[0] == NoResponseText)
             {
                 return;
             }
@@ -443,7 +443,7 @@ namespace ARKModule
                 user.Tags.Add("REMOVE");
             }
 
-            foreach (string line in responsLines.Select(n => n.TrimEnd()))
+            foreach (string line in responseLines.Select(n => n.TrimEnd()))
             {
                 if (line == "No Players Connected")
                 {
@@ -467,19 +467,19 @@ namespace ARKModule
             {
                 return;
             }
-            responsLines = response.Body.Split('\n');
+            responseLines = response.Body.Split('\n');
 
-            if (responsLines.Length == 0)
+            if (responseLines.Length == 0)
             {
                 return;
             }
 
-            if (responsLines[0] == NoResponseText)
+            if (responseLines[0] == NoResponseText)
             {
                 return;
             }
 
-            foreach (string line in responsLines)
+            foreach (string line in responseLines)
             {
                 ProcessOutput(line.TrimEnd());
             }
