@@ -22,7 +22,7 @@ namespace ARKModule
         private CancellationTokenSource? startupCancel;
 
         const string NoResponseText = "Server received, But no response!!";
-        readonly Dictionary<SupportedOS, string> SRCDSAppPath = new()
+        readonly Dictionary<SupportedOS, string> ServerAppPath = new()
         {
             { SupportedOS.Windows, @"ShooterGame\Binaries\Win64\ShooterGameServer.exe" },
             { SupportedOS.Linux,  @"ShooterGame/Binaries/Linux/ShooterGameServer"}
@@ -220,13 +220,13 @@ namespace ARKModule
 
         public bool IsGameServerInstalled()
         {
-            var exe = Path.Combine(Path.Combine(module.ARKConfig.Server.SteamCMDPath, currentApp.ID.ToString()), SRCDSAppPath[module.os]);
+            var exe = Path.Combine(Path.Combine(module.ARKConfig.Server.SteamCMDPath, currentApp.ID.ToString()), ServerAppPath[module.os]);
             return File.Exists(exe);
         }
 
         private void SetupProcess()
         {
-            var serverBinaryPath = Path.Combine(module.ARKConfig.Server.SteamCMDPath, currentApp.ID.ToString(), SRCDSAppPath[module.os]);
+            var serverBinaryPath = Path.Combine(module.ARKConfig.Server.SteamCMDPath, currentApp.ID.ToString(), ServerAppPath[module.os]);
 
             string? filepath = Path.GetDirectoryName(serverBinaryPath);
             string map = module.ARKConfig.Server.MapName;
