@@ -146,7 +146,7 @@ namespace ARKModule
 
             DateTime startTime = DateTime.UtcNow;
 
-           TimeSpan startupTime = new(0);
+            TimeSpan startupTime = TimeSpan.Zero;
 
             try
             {
@@ -160,7 +160,7 @@ namespace ARKModule
                 await Task.Delay(500);
 
                 int connectionChecks = 0; 
-                while (!rcon.StartupCheck && connectionChecks < 1440) //Arbitrary number of times to check for the server being googd
+                while (!rcon.StartupCheck && connectionChecks < 1440) //Arbitrary number of times to check for the server being good
                 {
                     await Task.Delay(5000);
                     if (currentStartupCancel.IsCancellationRequested)
@@ -220,7 +220,7 @@ namespace ARKModule
 
         public bool IsGameServerInstalled()
         {
-            var exe = Path.Combine(Path.Combine(module.ARKConfig.Server.SteamCMDPath, currentApp.ID.ToString()), ServerAppPath[module.os]);
+            var exe = Path.Combine(module.ARKConfig.Server.SteamCMDPath, currentApp.ID.ToString(), ServerAppPath[module.os]);
             return File.Exists(exe);
         }
 
@@ -410,7 +410,6 @@ namespace ARKModule
                     break;
                 }
             }
-            return;
         }
 
         private async Task GetUpdates()
@@ -443,7 +442,7 @@ namespace ARKModule
                 user.Tags.Add("REMOVE");
             }
 
-            foreach (string line in responseLines.Select(n => n.TrimEnd()))
+            foreach (string line in responseLines)
             {
                 if (line == "No Players Connected")
                 {
